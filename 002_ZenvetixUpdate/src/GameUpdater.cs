@@ -171,7 +171,7 @@ public sealed class GameUpdater
             var partial = staged + ".part";
             using (var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256))
             {
-                await using (var output = new HashingStream(File.Create(partial), hash))
+                using (var output = new HashingStream(File.Create(partial), hash))
                 {
                     await _source.DownloadAsync(
                         Manifest.ObjectPath(file.Sha256),
@@ -273,10 +273,10 @@ public sealed class GameUpdater
             _inner.Write(buffer, offset, count);
         }
 
-        public override async ValueTask WriteAsync(ReadOnlyMemory<byte> buffer, CancellationToken cancellationToken = default)
+        public override async Task WriteAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken)
         {
-            _hash.AppendData(buffer.Span);
-            await _inner.WriteAsync(buffer, cancellationToken);
+            _hash.AppendData(buffer, offset, count);
+            await _inner.WriteAsync(buffer, offset, count, cancellationToken);
         }
 
         public override void Flush() => _inner.Flush();
@@ -289,12 +289,6 @@ public sealed class GameUpdater
         {
             if (disposing) _inner.Dispose();
             base.Dispose(disposing);
-        }
-
-        public override async ValueTask DisposeAsync()
-        {
-            await _inner.DisposeAsync();
-            await base.DisposeAsync();
         }
 
         public override bool CanRead => false;

@@ -87,7 +87,7 @@ public sealed class LauncherSelfUpdater
 
         using (var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256))
         {
-            await using (var output = new GameUpdater.HashingStream(File.Create(partial), hash))
+            using (var output = new GameUpdater.HashingStream(File.Create(partial), hash))
             {
                 await _source.DownloadAsync(
                     Manifest.ObjectPath(launcher.Sha256),

@@ -117,9 +117,6 @@ public sealed record Manifest(string Version, string Executable,
     }
 }
 
-/// <summary>Un archivo dentro del manifiesto.</summary>
-public sealed record ManifestFile(string Path, long Size, string Sha256);
-
 /// <summary>El aviso principal del servidor: cuál es la última versión
 /// publicada. El programa pregunta esto y nada más, así que es tiny.
 /// Si el launcher cambió, <see cref="Launcher"/> dice su huella y la primera

@@ -36,7 +36,7 @@ public sealed class DirectoryUpdateSource : IUpdateSource
     public async Task DownloadAsync(string path, Stream destination,
         Action<long> bytesRead, CancellationToken cancel)
     {
-        await using var source = File.OpenRead(Full(path));
+        using var source = File.OpenRead(Full(path));
         await Copy(source, destination, bytesRead, cancel);
     }
 
@@ -92,7 +92,7 @@ public sealed class HttpUpdateSource : IUpdateSource
         using var response = await _http.GetAsync(new Uri(_base, path),
             HttpCompletionOption.ResponseHeadersRead, cancel);
         response.EnsureSuccessStatusCode();
-        await using var source = await response.Content.ReadAsStreamAsync(cancel);
+        using var source = await response.Content.ReadAsStreamAsync(cancel);
         await DirectoryUpdateSource.Copy(source, destination, bytesRead, cancel);
     }
 }

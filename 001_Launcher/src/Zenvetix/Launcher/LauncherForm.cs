@@ -141,12 +141,12 @@ public sealed class LauncherForm : Form
             // a plain install.
             if (_updater.Installed() is null)
                 verify = false;
-            Manifest latest = await Task.Run(() => _updater.LatestAsync(_cancel.Token), _cancel.Token);
+            Manifest latest = await Task.Run(() => _updater.FetchLatestAsync(_cancel.Token), _cancel.Token);
             UpdatePlan plan = await Task.Run(() => _updater.Plan(latest, verify), _cancel.Token);
-            if (plan.NeedsDownload)
+            if (!plan.UpToDate)
             {
                 bool installing = _updater.Installed() is null;
-                SetStatus($"{(installing ? "Descargando" : "Actualizando a")} la versión {latest.Version} ({Mb(plan.DownloadBytes)})…");
+                SetStatus($"{(installing ? "Descargando" : "Actualizando a")} la versión {latest.Version} ({Mb(plan.DownloadSize)})…");
                 var progress = new Progress<UpdateProgress>(p =>
                 {
                     // A zero total counts as complete, so an empty download shows a full bar
