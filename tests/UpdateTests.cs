@@ -39,4 +39,39 @@ public sealed class UpdateTests : IDisposable
         Assert.Equal("1.0.0", updater.Installed()!.Version);
         Assert.Equal(Path.Combine(install, "Game.exe"), updater.InstalledExecutable());
     }
+
+    [Fact]
+    public async Task SelfUpdateSwapsTheExecutable()
+    {
+        string store = Dir("store"), exe = Path.Combine(Dir("launcher"), "Launcher.exe");
+        ReleasePublisher.Publish(Build("build1", ("Game.exe", "exe")), "1.0.0", "Game.exe", store);
+        LauncherInfo published = ReleasePublisher.PublishLauncher(Path.Combine(Build("new", ("Launcher.exe", "new launcher")), "Launcher.exe"), store);
+        File.WriteAllText(exe, "old launcher");
+        var updater = new LauncherSelfUpdater(new DirectoryUpdateSource(store), exe);
+
+        LauncherInfo? found = await updater.CheckAsync();
+        Assert.Equal(published, found);
+        await updater.ApplyAsync(found!);
+        Assert.Equal("new launcher", File.ReadAllText(exe));
+        Assert.Equal("old launcher", File.ReadAllText(exe + ".old"));
+        Assert.Null(await updater.CheckAsync());
+
+        File.WriteAllText(exe + ".new", "");
+        File.WriteAllText(exe + ".new.part", "");
+        updater.CleanUp();
+        Assert.Equal(["Launcher.exe"], Directory.GetFiles(Path.GetDirectoryName(exe)!).Select(Path.GetFileName));
+    }
+
+    [Fact]
+    public async Task SelfUpdateRefusesADamagedDownload()
+    {
+        string store = Dir("store"), exe = Path.Combine(Dir("launcher"), "Launcher.exe");
+        ReleasePublisher.Publish(Build("build1", ("Game.exe", "exe")), "1.0.0", "Game.exe", store);
+        LauncherInfo published = ReleasePublisher.PublishLauncher(Path.Combine(Build("new", ("Launcher.exe", "new launcher")), "Launcher.exe"), store);
+        File.WriteAllText(Path.Combine(store, Manifest.ObjectPath(published.Sha256)), "bad launcher");
+        File.WriteAllText(exe, "old launcher");
+
+        await Assert.ThrowsAsync<InvalidDataException>(() => new LauncherSelfUpdater(new DirectoryUpdateSource(store), exe).ApplyAsync(published));
+        Assert.Equal("old launcher", File.ReadAllText(exe));
+    }
 }

@@ -210,7 +210,7 @@ public sealed class LauncherForm : Form
         }
         // The same executable path is restarted with the original arguments plus the updated flag;
         // FromArgs strips that flag from Args, so it is never stacked.
-        var psi = new System.Diagnostics.ProcessStartInfo(Environment.ProcessPath!) { UseShellExecute = false };
+        var psi = new System.Diagnostics.ProcessStartInfo(Application.ExecutablePath) { UseShellExecute = false };
         foreach (string arg in _settings.Args ?? [])
             psi.ArgumentList.Add(arg);
         psi.ArgumentList.Add(LauncherSettings.UpdatedFlag);

@@ -63,7 +63,7 @@ public sealed record LauncherSettings(
     /// </summary>
     public string? SelfUpdateExecutable()
     {
-        string? path = Environment.ProcessPath;
+        string? path = Application.ExecutablePath;
         if (path is null) return null;
         // A dll with the same name beside the executable means a framework-dependent app host,
         // which cannot be replaced as a single file, so self-update is disabled.
