@@ -19,10 +19,10 @@ public sealed class UpdateTests : StoreTest
     }
 
     /// <summary>What the launcher does on each start: fetch the latest, plan and apply.</summary>
-    static async Task<GameUpdater> Update(IUpdateSource source, string install, IProgress<UpdateProgress>? progress = null)
+    static async Task<GameUpdater> Update(IUpdateSource source, string install)
     {
         var updater = new GameUpdater(source, install);
-        await updater.ApplyAsync(updater.Plan(await updater.FetchLatestAsync()), progress);
+        await updater.ApplyAsync(updater.Plan(await updater.FetchLatestAsync()));
         return updater;
     }
 
@@ -126,9 +126,10 @@ public sealed class UpdateTests : StoreTest
     [Fact]
     public void PublishCopiesOnlyNewObjectsAndKeepsTheLauncher()
     {
-        Assert.Throws<InvalidOperationException>(() => ReleasePublisher.PublishLauncher(Path.Combine(Build("new", ("Launcher.exe", "l")), "Launcher.exe"), Dir("empty")));
+        string newLauncher = NewLauncher();
+        Assert.Throws<InvalidOperationException>(() => ReleasePublisher.PublishLauncher(newLauncher, Dir("empty")));
         string store = Store();
-        LauncherInfo launcher = ReleasePublisher.PublishLauncher(Path.Combine(Dir("new"), "Launcher.exe"), store);
+        LauncherInfo launcher = ReleasePublisher.PublishLauncher(newLauncher, store);
 
         var result = ReleasePublisher.Publish(Build("build2", ("Game.exe", "exe"), ("data/a.pak", "bbbb")), "2.0.0", "Game.exe", store);
         Assert.Equal((1, 4L), (result.NewObjects, result.NewBytes));
@@ -163,11 +164,14 @@ public sealed class UpdateTests : StoreTest
             Assert.Throws<InvalidDataException>(() => LatestInfo.FromJson(bad.ToJson()));
     }
 
+    /// <summary>A launcher build to publish: Launcher.exe holding "new launcher".</summary>
+    string NewLauncher() => Path.Combine(Build("new", ("Launcher.exe", "new launcher")), "Launcher.exe");
+
     [Fact]
     public async Task SelfUpdateSwapsTheExecutable()
     {
         string store = Store(), exe = Path.Combine(Dir("launcher"), "Launcher.exe");
-        LauncherInfo published = ReleasePublisher.PublishLauncher(Path.Combine(Build("new", ("Launcher.exe", "new launcher")), "Launcher.exe"), store);
+        LauncherInfo published = ReleasePublisher.PublishLauncher(NewLauncher(), store);
         File.WriteAllText(exe, "old launcher");
         var updater = new LauncherSelfUpdater(new DirectoryUpdateSource(store), exe);
 
@@ -188,7 +192,7 @@ public sealed class UpdateTests : StoreTest
     public async Task SelfUpdateRefusesADamagedDownload()
     {
         string store = Store(), exe = Path.Combine(Dir("launcher"), "Launcher.exe");
-        LauncherInfo published = ReleasePublisher.PublishLauncher(Path.Combine(Build("new", ("Launcher.exe", "new launcher")), "Launcher.exe"), store);
+        LauncherInfo published = ReleasePublisher.PublishLauncher(NewLauncher(), store);
         File.WriteAllText(Path.Combine(store, Manifest.ObjectPath(published.Sha256)), "bad launcher");
         File.WriteAllText(exe, "old launcher");
 
