@@ -30,5 +30,14 @@ public sealed class LauncherTests : StoreTest
 
         Assert.Equal("1.0.0", new GameUpdater(new DirectoryUpdateSource(store), install).Installed()?.Version);
         Assert.Equal([0x89, (byte)'P', (byte)'N', (byte)'G'], File.ReadAllBytes(snapshot).Take(4));
+
+        // Started again, in this process: nothing to download, and the status says the game is ready.
+        var form = new LauncherForm(new LauncherSettings(store, install, snapshot));
+        var status = form.Controls[0];
+        var ui = new Thread(() => System.Windows.Forms.Application.Run(form));
+        ui.SetApartmentState(ApartmentState.STA);
+        ui.Start();
+        Assert.True(ui.Join(60_000), "the launcher did not close on its own");
+        Assert.Equal("¡Listo para jugar!", status.Text);
     }
 }

@@ -120,6 +120,7 @@ public sealed class LauncherForm : Form
         if (_updater is null)
         {
             SetStatus("Sin servidor configurado");
+            Finish();
             return;
         }
         // Re-entry guard: the Shown handler and the repair link both call this, and a second run
@@ -156,10 +157,14 @@ public sealed class LauncherForm : Form
                 });
                 await Task.Run(() => _updater.ApplyAsync(plan, progress, _cancel.Token), _cancel.Token);
             }
+            SetStatus("¡Listo para jugar!");
         }
         catch (Exception ex) when (ex is HttpRequestException or IOException or InvalidDataException or TaskCanceledException or UnauthorizedAccessException or System.Text.Json.JsonException)
         {
-            SetStatus($"Sin conexión con el servidor. ¡Podés jugar con la versión actual!");
+            // With nothing installed there is no current version to play.
+            SetStatus(_updater.InstalledExecutable() is null
+                ? "No se pudo instalar el juego."
+                : $"Sin conexión con el servidor. ¡Podés jugar con la versión actual!");
         }
         finally
         {
