@@ -164,7 +164,7 @@ public sealed class LauncherForm : Form
             // With nothing installed there is no current version to play.
             SetStatus(_updater.InstalledExecutable() is null
                 ? "No se pudo instalar el juego."
-                : $"Sin conexión con el servidor. ¡Podés jugar con la versión actual!");
+                : "Sin conexión con el servidor. ¡Podés jugar con la versión actual!");
         }
         finally
         {

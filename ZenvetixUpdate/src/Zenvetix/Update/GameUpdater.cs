@@ -124,7 +124,7 @@ public sealed class GameUpdater
         var targetPaths = target.Files.Select(f => f.Path).ToHashSet(StringComparer.OrdinalIgnoreCase);
         // Only paths the installed manifest lists can be deleted; files on disk that no manifest
         // names are left alone.
-        var toDelete = (installedMap.Keys)
+        var toDelete = installedMap.Keys
             .Where(p => !targetPaths.Contains(p) && File.Exists(FullPath(p)))
             .ToList();
 

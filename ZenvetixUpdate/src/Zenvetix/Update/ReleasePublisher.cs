@@ -14,7 +14,7 @@ public static class ReleasePublisher
     {
         // The build folder's own ".zenvetix/" metadata is left out; the prefix is case-sensitive.
         var manifest = Manifest.FromDirectory(buildDir, version, executable,
-            p => p.StartsWith(".zenvetix/", StringComparison.Ordinal));
+            p => p.StartsWith(GameUpdater.StateDir + "/", StringComparison.Ordinal));
 
         int copiedObjects = 0;
         long copiedBytes = 0;
